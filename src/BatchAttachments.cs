@@ -59,14 +59,13 @@ namespace DevOpsBatchAttachmentTool
             FederatedCredential federated = new VssBasicCredential(string.Empty, personalAccessToken);
             try
             {
-                // If this throws, the error is only logged and the field keeps its earlier value,
-                // which may be null.
                 _connection = new VssConnection(new Uri(url), federated);
             }
             catch (Exception ex)
             {
                 Log.Information("Problem creating Connection DevOps Check " + url + " or personalAccessToken");
                 Log.Information(string.Format("Get Connection Threw : {0}", ex));
+                throw;
             }
             return _connection;
         }
@@ -79,20 +78,22 @@ namespace DevOpsBatchAttachmentTool
             TotalFiles = sourceFiles.Count();
             foreach (string currentFile in sourceFiles)
             {
-                // Skips the source root plus ten more characters, so every path must be at least
-                // that much longer than the source string or Substring throws.
-                string subPath = currentFile.Substring(source.Length + 10);
+                // The path below the record's folder, or below the source for a file directly in
+                // it, is the attachment's name.
+                string recordPath = Path.GetRelativePath(source, currentFile);
+                string subPath = recordPath.Substring(recordPath.IndexOf(Path.DirectorySeparatorChar) + 1);
 
-                // Takes the first run of digits anywhere in the full path, including the source
-                // folder itself. With no digits the value is empty.
-                string cQDbId = Regex.Match(currentFile, @"\d+").Value;
+                // Takes the first run of digits in the record's folder name. With no digits, or no
+                // record folder, the value is empty.
+                string cQDbId = Regex.Match(recordPath.Substring(0, recordPath.Length - subPath.Length), @"\d+").Value;
 
                 try
                 {
                     Log.Information(" Looking for Matching Work Item cQdbid: " + cQDbId);
                     // A query with no match ends in a NullReferenceException from QueryByWiql, so
-                    // in practice the record lands in the catch below and not in the zero branch.
-                    int WorkItemId = QueryByWiql(cQDbId);
+                    // the record lands in the catch below. An empty id is not queried, as it would
+                    // match a Business Request with no CQdbid, and takes the zero branch.
+                    int WorkItemId = cQDbId.Length == 0 ? 0 : QueryByWiql(cQDbId);
                     if (WorkItemId != 0)
                     {
                         Log.Information(string.Format("Found WorkItem Id: {0} Attempting Attacment", WorkItemId));

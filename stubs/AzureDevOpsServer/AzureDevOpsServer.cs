@@ -47,7 +47,7 @@ namespace AzureDevOpsServer
             app.MapPost("/_apis/wit/wiql", (JsonObject wiql, HttpRequest request) =>
             {
                 MatchCollection conditions = Regex.Matches((string)wiql["query"], @"\[([^\]]+)\]\s*=\s*'((?:[^']|'')*)'");
-                IEnumerable<JsonObject> matches = items.Values.Where(item => conditions.All(c => item["fields"]?[c.Groups[1].Value]?.ToString() == c.Groups[2].Value.Replace("''", "'")));
+                IEnumerable<JsonObject> matches = items.Values.Where(item => conditions.All(c => (item["fields"]?[c.Groups[1].Value]?.ToString() ?? "") == c.Groups[2].Value.Replace("''", "'")));
                 return Results.Json(new { workItems = matches.Select(item => new { id = (int)item["id"], url = Organization(request) + "/_apis/wit/workItems/" + item["id"] }) });
             });
 
