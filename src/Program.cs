@@ -18,10 +18,9 @@ namespace DevOpsBatchAttachmentTool
             .WriteTo.File(@"..\File\log.txt", outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", retainedFileCountLimit: 31, rollingInterval: RollingInterval.Hour, fileSizeLimitBytes: 1073741824)
             
             .CreateLogger();
-            int argCount = args.Length;
             // Exactly three arguments are required, in order: source folder, organization URL,
             // personal access token.
-            if (argCount == 3)
+            if (args.Length == 3)
             {
                 string source = args[0];
                 string url = args[1];
@@ -29,7 +28,7 @@ namespace DevOpsBatchAttachmentTool
 
                 // The source path is stored by the constructor and also passed to MatchWorkItem,
                 // which uses only its argument.
-                BatchAttachments batchAttachments = new BatchAttachments(args[0], url, personalAccessToken);
+                BatchAttachments batchAttachments = new BatchAttachments(source, url, personalAccessToken);
 
                 batchAttachments.MatchWorkItem(source);
                 Log.Information(string.Format("Job Done Total files found in path: {0}",batchAttachments.TotalFiles));
