@@ -131,7 +131,7 @@ namespace DevOpsBatchAttachmentTool
                 var relations = workItem.Relations;
                 // True when any attribute value on any relation equals the sub-path, not only the
                 // name attribute of attached files. Null when the item has no relations.
-                bool? isLinked = relations?.Any(r => r.Attributes.Any(a => a.Value.ToString() == attachmentName)); ;
+                bool? isLinked = relations?.Any(r => r.Attributes.Any(a => a.Value.ToString() == attachmentName));
 
                 if (isLinked == false || isLinked == null)
                 {
